@@ -49,16 +49,16 @@ namespace LethalEcology.Example
             world.Round.levels = new[]
             {
                 Level(0, "41 Experimentation", "B", 6, 8, 6,
-                    new[] { Enemy("Hoarding Bug", 1f, 8), Enemy("Centipede", 1f, 4), Enemy("Bunker Spider", 3f, 2), Enemy("Crawler", 3f, 3), Enemy("Spring", 1f, 5, stunnable: false) },
-                    new[] { Enemy("MouthDog", 2f, 8), Enemy("Old Bird", 3f, 3), Enemy("Earth Leviathan", 2f, 2, stunnable: false) },
+                    new[] { Enemy("Hoarding Bug", 1f, 8), Enemy("Snare Flea", 1f, 4), Enemy("Bunker Spider", 3f, 2), Enemy("Crawler", 3f, 3), Enemy("Spring", 1f, 5, stunnable: false) },
+                    new[] { Enemy("Eyeless Dog", 2f, 8), Enemy("Old Bird", 3f, 3), Enemy("Earth Leviathan", 2f, 2, stunnable: false) },
                     new[] { Enemy("Manticoil", 1f, 10), Enemy("Circuit Bee", 1f, 6), Enemy("Roaming Locust", 1f, 5) }),
                 Level(1, "220 Assurance", "D", 8, 10, 7,
                     new[] { Enemy("Hoarding Bug", 1f, 8), Enemy("Spore Lizard", 1f, 2), Enemy("Flowerman", 3f, 1), Enemy("Jester", 3f, 1, stunnable: false) },
-                    new[] { Enemy("Baboon Hawk", 1f, 12), Enemy("Giant Sapsucker", 3f, 2), Enemy("ForestGiant", 3f, 3) },
+                    new[] { Enemy("Baboon Hawk", 1f, 12), Enemy("Giant Sapsucker", 3f, 2), Enemy("Forest Keeper", 3f, 3) },
                     new[] { Enemy("Manticoil", 1f, 10), Enemy("Roaming Locust", 1f, 5) }),
                 Level(2, "56 Vow", "C", 7, 8, 6,
-                    new[] { Enemy("Centipede", 1f, 4), Enemy("Crawler", 3f, 3), Enemy("Nutcracker", 1f, 3), Enemy("Butler", 2f, 2) },
-                    new[] { Enemy("MouthDog", 2f, 8), Enemy("ForestGiant", 3f, 3) },
+                    new[] { Enemy("Snare Flea", 1f, 4), Enemy("Crawler", 3f, 3), Enemy("Nutcracker", 1f, 3), Enemy("Butler", 2f, 2) },
+                    new[] { Enemy("Eyeless Dog", 2f, 8), Enemy("Forest Keeper", 3f, 3) },
                     new[] { Enemy("Circuit Bee", 1f, 6), Enemy("Manticoil", 1f, 10) })
             };
             world.Manager = new GameObject("RoundManager").AddComponent<RoundManager>();

@@ -102,7 +102,7 @@ namespace LethalEcology.Tests
             Assert.Contains("    RelayWarningLight", scene);
             Assert.Contains("  Burrow_burrow1", scene);
             Game.World.Land("Vow");
-            Assert.DoesNotContain("Relay_relay1", Game.World.Scene());
+            Assert.DoesNotContain("Burrow_burrow1", Game.World.Scene());
         }
     }
 }
