@@ -53,7 +53,7 @@ namespace LethalEcology.Example
                     new[] { Enemy("Eyeless Dog", 2f, 8), Enemy("Old Bird", 3f, 3), Enemy("Earth Leviathan", 2f, 2, stunnable: false) },
                     new[] { Enemy("Manticoil", 1f, 10), Enemy("Circuit Bee", 1f, 6), Enemy("Roaming Locust", 1f, 5) }),
                 Level(1, "220 Assurance", "D", 8, 10, 7,
-                    new[] { Enemy("Hoarding Bug", 1f, 8), Enemy("Spore Lizard", 1f, 2), Enemy("Flowerman", 3f, 1), Enemy("Jester", 3f, 1, stunnable: false) },
+                    new[] { Enemy("Hoarding Bug", 1f, 8), Enemy("Spore Lizard", 1f, 2), Enemy("Flowerman", 3f, 1), Enemy("Jester", 3f, 1) },
                     new[] { Enemy("Baboon Hawk", 1f, 12), Enemy("Giant Sapsucker", 3f, 2), Enemy("Forest Keeper", 3f, 3) },
                     new[] { Enemy("Manticoil", 1f, 10), Enemy("Roaming Locust", 1f, 5) }),
                 Level(2, "56 Vow", "C", 7, 8, 6,

@@ -38,6 +38,17 @@ namespace LethalEcology.Tests
             return name;
         }
 
+        /// <summary>What the HUD shows as tips while the action runs.</summary>
+        public static string Tips(Action action)
+        {
+            TextWriter console = Console.Out;
+            var tips = new StringWriter();
+            Console.SetOut(tips);
+            try { action(); }
+            finally { Console.SetOut(console); }
+            return tips.ToString();
+        }
+
         public static string SidecarPath(string saveName) => Path.Combine(Root, "BepInEx", "config", "LethalEcology", "saves", saveName + ".json");
     }
 }
