@@ -85,7 +85,7 @@ public class StartOfRound : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShipHasLeft()
     {
-        Debug.Log("The ship has left " + currentLevel.PlanetName + ".");
+        Debug.Log("The ship has left orbit.");
     }
 }
 
