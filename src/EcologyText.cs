@@ -667,15 +667,15 @@ namespace LethalEcology
         {
             var sb = new StringBuilder();
             Header(sb, "SPECIMEN HOLD");
-            // Unlike UsedPens, this assumes Data and its Hold already exist.
-            var hold = EcologyRuntime.Data.Hold;
+            // Like UsedPens, missing data reads as an empty hold.
+            var hold = EcologyRuntime.Data != null ? EcologyRuntime.Data.Hold : null;
             int capacity = HoldCapacity();
 
             sb.AppendLine("Pens: " + UsedPens() + " / " + capacity + " used");
             sb.AppendLine("Live specimens stay with the ship between moons.");
             sb.AppendLine();
 
-            if (hold.Specimens.Count == 0)
+            if (hold == null || hold.Specimens.Count == 0)
             {
                 sb.AppendLine("The hold is empty.");
                 sb.AppendLine();

@@ -1,3 +1,5 @@
+using System.Reflection;
+using System.Runtime.Loader;
 using Xunit;
 
 namespace LethalEcology.Tests
@@ -63,6 +65,18 @@ namespace LethalEcology.Tests
         public void TheConfigFileSetsTheHoldPens()
         {
             Assert.Contains("/ 6 used", Game.Type("ecohold"));
+        }
+
+        [Fact]
+        public void TheHoldPageShowsAnEmptyHoldBeforeAnyEcologyIsLoaded()
+        {
+            // A second copy of the plug-in that was never started holds no ecology yet.
+            var context = new AssemblyLoadContext("NotStarted", true);
+            Assembly copy = context.LoadFromAssemblyPath(typeof(Plugin).Assembly.Location);
+            string page = (string)copy.GetType("LethalEcology.EcologyText").GetMethod("Hold").Invoke(null, null);
+            context.Unload();
+            Assert.Contains("Pens: 0 / 4 used", page);
+            Assert.Contains("The hold is empty.", page);
         }
     }
 }
