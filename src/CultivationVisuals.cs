@@ -29,7 +29,7 @@ public static class CultivationVisuals
         // A root left over from another level is destroyed so markers never carry across moons.
         if (_root != null && _levelKey != key)
         {
-            UnityEngine.Object.Destroy(_root);
+            DestroyWithMaterials(_root);
             _root = null;
         }
 
@@ -44,7 +44,7 @@ public static class CultivationVisuals
         // exist while new ones are added.
         foreach (Transform child in _root.transform)
         {
-            UnityEngine.Object.Destroy(child.gameObject);
+            DestroyWithMaterials(child.gameObject);
         }
 
         var start = StartOfRound.Instance;
@@ -81,11 +81,24 @@ public static class CultivationVisuals
     {
         if (_root != null)
         {
-            UnityEngine.Object.Destroy(_root);
+            DestroyWithMaterials(_root);
         }
 
         _root = null;
         _levelKey = "";
+    }
+
+    /// <summary>
+    /// Paint gives each marker a material of its own, so the material is destroyed with the marker.
+    /// </summary>
+    internal static void DestroyWithMaterials(GameObject obj)
+    {
+        foreach (var renderer in obj.GetComponentsInChildren<Renderer>(true))
+        {
+            UnityEngine.Object.Destroy(renderer.sharedMaterial);
+        }
+
+        UnityEngine.Object.Destroy(obj);
     }
 
     static void CreateCrop(string name, Vector3 position, Transform parent, int index)

@@ -24,11 +24,11 @@ namespace LethalEcology
             string key = EcologyRuntime.LevelKey(level);
             // A different level key means the old anchors belong to another moon, so the whole
             // root is dropped before a new one is made.
-            if (_root != null && _levelKey != key) { UnityEngine.Object.Destroy(_root); _root = null; }
+            if (_root != null && _levelKey != key) { CultivationVisuals.DestroyWithMaterials(_root); _root = null; }
             if (_root == null) { _root = new GameObject("LethalEcology_TerritoryAnchors"); _levelKey = key; }
             // Children are destroyed even when the root is reused, so a refresh on the same level
             // rebuilds every anchor rather than stacking new ones.
-            foreach (Transform child in _root.transform) UnityEngine.Object.Destroy(child.gameObject);
+            foreach (Transform child in _root.transform) CultivationVisuals.DestroyWithMaterials(child.gameObject);
 
             StartOfRound start = StartOfRound.Instance;
             // Without a landing transform there is no centre to ring, so the root is left empty
@@ -53,7 +53,7 @@ namespace LethalEcology
 
         public static void Clear()
         {
-            if (_root != null) UnityEngine.Object.Destroy(_root);
+            if (_root != null) CultivationVisuals.DestroyWithMaterials(_root);
             _root = null; _levelKey = "";
         }
 

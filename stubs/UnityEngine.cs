@@ -228,6 +228,7 @@ namespace UnityEngine
     public class Renderer : Component
     {
         public Material material { get; set; }
+        public Material sharedMaterial => material;
     }
 
     public struct Bounds
