@@ -109,7 +109,7 @@ namespace LethalEcology
             // Tries the HDRP shader first and the built-in one next; if neither is found, the
             // primitive's own material instance is tinted.
             Shader shader = Shader.Find("HDRP/Lit") ?? Shader.Find("Standard");
-            Material m = (UnityEngine.Object)shader != (UnityEngine.Object)null ? new Material(shader) : r.material;
+            Material m = shader != null ? new Material(shader) : r.material;
             m.color = color;
             r.material = m;
         }

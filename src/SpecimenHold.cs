@@ -38,7 +38,7 @@ namespace LethalEcology
             GameNetworkManager manager = GameNetworkManager.Instance;
             if (manager == null || manager.localPlayerController == null) { Plugin.Tip("Specimen Hold", "No local player."); return; }
             // Only the host may enter; clients get a tip and nothing is built.
-            if (!((NetworkBehaviour)StartOfRound.Instance).IsServer) { Plugin.Tip("Specimen Hold", "Only the host can open the hold."); return; }
+            if (!StartOfRound.Instance.IsServer) { Plugin.Tip("Specimen Hold", "Only the host can open the hold."); return; }
             EnsureRoom();
             ClearVisuals();
             SpawnVisuals();
@@ -67,9 +67,9 @@ namespace LethalEcology
             if (!_hasReturn || dest == Vector3.zero)
             {
                 StartOfRound start = StartOfRound.Instance;
-                if ((UnityEngine.Object)start != (UnityEngine.Object)null && start.insideShipPositions != null && start.insideShipPositions.Length > 0 && (UnityEngine.Object)start.insideShipPositions[0] != (UnityEngine.Object)null)
+                if (start != null && start.insideShipPositions != null && start.insideShipPositions.Length > 0 && start.insideShipPositions[0] != null)
                     dest = start.insideShipPositions[0].position;
-                else if ((UnityEngine.Object)start != (UnityEngine.Object)null && (UnityEngine.Object)start.shipInnerRoomBounds != (UnityEngine.Object)null)
+                else if (start != null && start.shipInnerRoomBounds != null)
                     dest = start.shipInnerRoomBounds.bounds.center;
             }
             // If neither fallback is present, dest stays at the saved value, which may be zero.
@@ -85,9 +85,9 @@ namespace LethalEcology
             if (manager == null || manager.localPlayerController == null) return;
             StartOfRound start = StartOfRound.Instance;
             Vector3 dest = Vector3.zero;
-            if ((UnityEngine.Object)start != (UnityEngine.Object)null && start.insideShipPositions != null && start.insideShipPositions.Length > 0 && (UnityEngine.Object)start.insideShipPositions[0] != (UnityEngine.Object)null)
+            if (start != null && start.insideShipPositions != null && start.insideShipPositions.Length > 0 && start.insideShipPositions[0] != null)
                 dest = start.insideShipPositions[0].position;
-            else if ((UnityEngine.Object)start != (UnityEngine.Object)null && (UnityEngine.Object)start.shipInnerRoomBounds != (UnityEngine.Object)null)
+            else if (start != null && start.shipInnerRoomBounds != null)
                 dest = start.shipInnerRoomBounds.bounds.center;
             // Unlike Exit, no teleport is made when no ship position was found, yet hold state is
             // still cleared.
