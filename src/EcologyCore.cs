@@ -217,10 +217,9 @@ namespace LethalEcology
         public static bool Prefix(Terminal __instance)
         {
             if (__instance == null || Plugin.Enabled == null || !Plugin.Enabled.Value) return true;
-            bool inUse = __instance.terminalInUse;
             int added = __instance.textAdded;
             // Nothing newly typed, or a terminal not in use, is left to vanilla handling.
-            if (!inUse || added <= 0) return true;
+            if (!__instance.terminalInUse || added <= 0) return true;
             TerminalNode node = __instance.currentNode;
             // Nodes that accept any input keep their text, so ecology commands do not steal it.
             if (node != null && node.acceptAnything) return true;
@@ -233,9 +232,8 @@ namespace LethalEcology
             // Only the last textAdded characters are the new command; with 5 added on a
             // 40-character screen, characters 35 to 39 are passed.
             string trimmed = n <= 0 ? text : text.Substring(text.Length - n);
-            bool consumed = EcoTerminal.TryHandle(__instance, trimmed);
             // Returning false skips the vanilla OnSubmit for a handled command.
-            return !consumed;
+            return !EcoTerminal.TryHandle(__instance, trimmed);
         }
     }
 }
