@@ -151,8 +151,8 @@ namespace LethalEcology
             GameObject lightObj = new GameObject("HoldLight");
             lightObj.transform.SetParent(_room.transform, false);
             lightObj.transform.localPosition = new Vector3(0f, 2.7f, 0f);
-            Light hold = lightObj.AddComponent<Light>();
-            hold.type = LightType.Point; hold.range = 18f; hold.intensity = 1.7f; hold.color = new Color(1f, 0.88f, 0.68f);
+            Light light = lightObj.AddComponent<Light>();
+            light.type = LightType.Point; light.range = 18f; light.intensity = 1.7f; light.color = new Color(1f, 0.88f, 0.68f);
             // Eight pens are built, matching the two rows of four in PenAnchor.
             for (int i = 0; i < 8; i++)
             {
